@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
 using System.Threading;
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using IniParser;
 using IniParser.Exceptions;
@@ -80,11 +81,11 @@ public class EvaticThread
         {
             LogCallback("Inf", "Initializing evatic thread", null);
 
-            g_sTaskFolder = IO.Path.Combine(AppDataPath, "tasks\\evatic");
+            g_sTaskFolder = IO.Path.Combine(AppDataPath, "tasks", "evatic");
             if (!IO.Directory.Exists(g_sTaskFolder))
                 throw new Exception("Missing tasks\\evatic folder");
 
-            g_sErrorFolder = IO.Path.Combine(AppDataPath, "tasks\\error");
+            g_sErrorFolder = IO.Path.Combine(AppDataPath, "tasks", "error");
             if (!IO.Directory.Exists(g_sErrorFolder))
                 throw new Exception("Missing tasks\\error folder");
 
@@ -351,7 +352,7 @@ public class EvaticThread
                 string sBinPath    = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 // Pattern file lives under
                 // <CommonApplicationData>\<Oem>\<ProductInternal>\server\pmd\pool.
-                string sPattern    = (sBinPath + "\\" + Oem + "\\" + ProductInternal + "\\server\\pmd\\pool\\accMibPatternDef.xml");
+                string sPattern    = Path.Combine(sBinPath, Oem, ProductInternal, "server", "pmd", "pool", "accMibPatternDef.xml");
                 // The library and its config file are looked up next to the running process's
                 // executable.
                 string sExePath    = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);

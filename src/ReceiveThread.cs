@@ -92,12 +92,13 @@ public class ReceiveThread
 
             LogCallback("Inf", "Initializing receiver thread", null);
             var exeFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            var langFolder = exeFolder + "\\lang\\";
+            var langFolder = Path.Combine(exeFolder, "lang") + Path.DirectorySeparatorChar;
             string lc = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             m_sLangFile = langFolder + "accserver-" + lc + ".lng";
             if (!File.Exists(m_sLangFile))
             {
                 m_sLangFile = langFolder + "accserver-en.lng";
+                lc = "en";
                 if (!File.Exists(m_sLangFile))
                 {
                     LogCallback("Err", "Server language file '" + m_sLangFile + "' missing", null);
@@ -134,7 +135,7 @@ public class ReceiveThread
 
             if (bSuccess) 
             { 
-                m_sCascadeFolder = AppDataPath + "cascade" + "\\";
+                m_sCascadeFolder = AppDataPath + "cascade" + Path.DirectorySeparatorChar;
                 bSuccess = Directory.Exists(m_sCascadeFolder);
                 if (!bSuccess)
             {
@@ -798,8 +799,8 @@ public class ReceiveThread
             bDelete = false;
             try
             {
-                string sCascadeInFolder = m_sCascadeFolder + (m_bIsQueuedCascade ? "inqueue" + "\\" : "in" + "\\");
-                string sErrorFolder = m_sCascadeFolder + "in" + "\\" + "error" + "\\";
+                string sCascadeInFolder = m_sCascadeFolder + (m_bIsQueuedCascade ? "inqueue" + Path.DirectorySeparatorChar : "in" + Path.DirectorySeparatorChar);
+                string sErrorFolder = m_sCascadeFolder + "in" + Path.DirectorySeparatorChar + "error" + Path.DirectorySeparatorChar;
 
                 string sSubmitter = String.Empty;
                 string sProduct = String.Empty;

@@ -41,8 +41,8 @@ public class EvaticTests
         Process program = StartProgram();
         string sDataFile = PutTask("task1", "evpass");
         string sStore = Path.Combine(Environment.GetEnvironmentVariable("QV_EVATIC_STORE"), m_iSystemId.ToString());
-        TestEnv.WaitFor(() => Directory.Exists(sStore) && Directory.GetFiles(sStore).Length == 1, 15);
-        TestEnv.WaitFor(() => !File.Exists(sDataFile) && !File.Exists(m_sData + "tasks/evatic/task1.ini"), 5);
+        TestEnv.WaitFor(() => Directory.Exists(sStore) && Directory.GetFiles(sStore).Length == 1);
+        TestEnv.WaitFor(() => !File.Exists(sDataFile) && !File.Exists(m_sData + "tasks/evatic/task1.ini"));
         Stop(program);
 
         Assert.Equal("evatic data of task1", File.ReadAllText(Directory.GetFiles(sStore).Single()));
@@ -56,7 +56,7 @@ public class EvaticTests
         Process program = StartProgram();
         string sDataFile = PutTask("task2", "wrong");
         string sZip = m_sData + "tasks/error/task2 [401].zip";
-        TestEnv.WaitFor(() => File.Exists(sZip) && !File.Exists(sDataFile), 15);
+        TestEnv.WaitFor(() => File.Exists(sZip) && !File.Exists(sDataFile));
         Stop(program);
 
         using (ZipArchive zip = ZipFile.OpenRead(sZip))

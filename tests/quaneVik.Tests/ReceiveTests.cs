@@ -121,4 +121,20 @@ public class ReceiveTests
         Assert.Contains("dfm [alice, 2026-12-03 10-00-00 UTC]-log.txt", m_Receiver.Files("cascade/in"));
         Assert.True(File.Exists(m_Receiver.Data + "entraidMailer.bin"));
     }
+
+    [Fact]
+    public void InvalidMailStaysOnServerUnlessDeletingUnidentifiedMails()
+    {
+        TestEnv.SetIni(m_Receiver.Data, ("DeleteUnidentifiedMails", "no"));
+        m_Receiver.Reconfigure("pop3", 10110, "none");
+        TestEnv.PutMails(TestEnv.Mail("Just a question", "Hi"));
+        m_Receiver.Reconfigure("pop3", 10110, "none");
+
+        Assert.Equal(1, TestEnv.MailCount());
+        Assert.Contains("Ignored as invalid mail format", TestEnv.Log(m_Receiver.Data, "quanevik_RECEIVER.log"));
+        TestEnv.SetIni(m_Receiver.Data, ("DeleteUnidentifiedMails", "yes"));
+        TestEnv.WaitFor(() => TestEnv.MailCount() == 0);
+        foreach (string sFile in m_Receiver.Files("cascade/in/error"))
+            File.Delete(m_Receiver.Data + "cascade/in/error/" + sFile);
+    }
 }

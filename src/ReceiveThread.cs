@@ -1440,7 +1440,7 @@ public class ReceiveThread
                 DateTime dNow = DateTime.Now;
                 string sNowExpire = dNow.ToString("yyyy-MM-dd HH-mm-ss");
                 filename = sErrorFolder + String.Format("{0}", m_sDfmPraefix) + " [Invalid mail, " + sNowExpire + " UTC]_" + iR + ".txt";
-            } while (File.Exists(filename));
+            } while (File.Exists(filename) || File.Exists(Path.ChangeExtension(filename, ".zip")));
 
             using (var stream = File.Create(filename))
             {

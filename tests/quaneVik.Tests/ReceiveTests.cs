@@ -80,6 +80,7 @@ public class ReceiveTests
             TestEnv.Mail("Print Accounting [alice]-note", "", "Print Accounting [alice]-note.zip"),
             TestEnv.Mail("Printer error on PRT1", "Submitter: alice\r\nPaper jam\r\n"),
             TestEnv.Mail("Hello", "no data"),
+            TestEnv.Mail("Printer error on PR-2", ""),
             TestEnv.Mail("Print Accounting [mallory, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [mallory, 2026-12-01 10-00-00 UTC]-dev.xml"),
             TestEnv.Mail("Print Accounting [bob, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [bob, 2026-12-01 10-00-00 UTC]-dev.xml"));
         TestEnv.WaitFor(() => TestEnv.MailCount() == 0);
@@ -92,7 +93,11 @@ public class ReceiveTests
         string sReply = files.Single(f => f.StartsWith("dfm [alice, ") && f.EndsWith("]-reply.txt"));
         Assert.Contains("Paper jam", File.ReadAllText(m_Receiver.Data + "cascade/in/" + sReply));
         Assert.Contains(Path.ChangeExtension(sReply, ".ini"), files);
-        Assert.Matches(@"^dfm \[Invalid mail, .* UTC\]_1\.zip$", m_Receiver.Files("cascade/in/error").Single());
+        // Both invalid mails, read in the same second, end as zips under free names, with no .txt left.
+        string[] errors = m_Receiver.Files("cascade/in/error");
+        Assert.Equal(2, errors.Length);
+        Assert.All(errors, f => Assert.Matches(@"^dfm \[Invalid mail, .* UTC\]_\d\.zip$", f));
+        Assert.DoesNotContain("already exists", TestEnv.Log(m_Receiver.Data, "quanevik_RECEIVER.log"));
         Assert.DoesNotContain(files, f => f.Contains("mallory") || f.Contains("bob"));
     }
 

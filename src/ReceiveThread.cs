@@ -471,7 +471,7 @@ public class ReceiveThread
                         DateTime dNow = DateTime.Now;
                         string sNowExpire = dNow.ToString("yyyy-MM-dd HH:mm:ss");
 
-                        OdbcCommand cmd = new OdbcCommand("SELECT Id FROM accUsers WHERE (DeviceManager=0 OR DeviceManager IS null) AND Locked=0 AND (ValidUntil <= {TS '" + sNowExpire + "'} OR ValidUntil IS null)" + String.Format(" AND Id <> {0}", m_nDefaultUserId) + " AND Name = ?", DbConnection);
+                        OdbcCommand cmd = new OdbcCommand("SELECT Id FROM accUsers WHERE (DeviceManager=0 OR DeviceManager IS null) AND Locked=0 AND (ValidUntil >= {TS '" + sNowExpire + "'} OR ValidUntil IS null)" + String.Format(" AND Id <> {0}", m_nDefaultUserId) + " AND Name = ?", DbConnection);
                         cmd.Parameters.AddWithValue("@Name", sName);
                         object result = cmd.ExecuteScalar();
                         if (result != null)
@@ -511,7 +511,7 @@ public class ReceiveThread
                         DateTime dNow = DateTime.Now;
                         string sNowExpire = dNow.ToString("yyyy-MM-dd HH:mm:ss");
 
-                        OdbcCommand cmd = new OdbcCommand("SELECT Id FROM accUsers WHERE DeviceManager=1 AND Locked=0 AND (ValidUntil <= {TS '" + sNowExpire + "'} OR ValidUntil IS null)" + String.Format(" AND Id <> {0}", m_nDefaultUserId) + " AND Name = ?", DbConnection);
+                        OdbcCommand cmd = new OdbcCommand("SELECT Id FROM accUsers WHERE DeviceManager=1 AND Locked=0 AND (ValidUntil >= {TS '" + sNowExpire + "'} OR ValidUntil IS null)" + String.Format(" AND Id <> {0}", m_nDefaultUserId) + " AND Name = ?", DbConnection);
                         cmd.Parameters.AddWithValue("@Name", sName);
                         object result = cmd.ExecuteScalar();
                         if (result != null)
@@ -538,12 +538,19 @@ public class ReceiveThread
             bool bIsActive = bDefault;
 
             FileIniDataParser parser = new FileIniDataParser();
-            IniData oData = parser.ReadFile(IniFile);
-            string sTemp = oData["Mailer Process"][sKey];
-
-            if(!String.IsNullOrEmpty(sTemp)) 
+            try
             {
-                bIsActive = String.Equals(sTemp, "yes", StringComparison.OrdinalIgnoreCase) || String.Equals(sTemp, "1") ? true : false;
+                IniData oData = parser.ReadFile(IniFile);
+                string sTemp = oData["Mailer Process"][sKey];
+
+                if(!String.IsNullOrEmpty(sTemp)) 
+                {
+                    bIsActive = String.Equals(sTemp, "yes", StringComparison.OrdinalIgnoreCase) || String.Equals(sTemp, "1") ? true : false;
+                }
+            }
+            catch (Exception e)
+            {
+                Log("Err", "isIniKeyActive: " + e.Message);
             }
             return bIsActive;
         }
@@ -821,7 +828,7 @@ public class ReceiveThread
                         int iCount = 0;
                         foreach (var attachment in message.Attachments)
                         {
-                            string sFilename = attachment.ContentDisposition?.FileName ?? attachment.ContentType.Name;
+                            string sFilename = attachment.ContentDisposition?.FileName ?? attachment.ContentType.Name ?? String.Empty;
                             eFILETYPE AttachmentType = ParseHeader(sFilename, ref sProduct, ref sSubmitter, ref dDate);
 
                             if (sFilename.Length < 128 && IsPlainFileName(sFilename) && IsValidAttachmentFile(AttachmentType, sFilename))

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using MimeKit;
 using quaneVik;
 using Xunit;
 
@@ -22,14 +24,16 @@ public class ReceiverFixture : IDisposable
     {
         TestEnv.Sql("DELETE FROM accUsers");
         TestEnv.Sql("DELETE FROM accSystem");
-        TestEnv.Sql("INSERT INTO accUsers (Id, Name, DeviceManager, Locked) VALUES (1, 'alice', 0, 0), (2, 'bob', 0, 1), (3, 'carol', 1, 0), (9, 'default', 0, 0)");
+        TestEnv.Sql("INSERT INTO accUsers (Id, Name, DeviceManager, Locked, ValidUntil) VALUES (1, 'alice', 0, 0, NULL), (2, 'bob', 0, 1, NULL), " +
+                    "(3, 'carol', 1, 0, '2099-12-31'), (4, 'dave', 0, 0, '2099-12-31'), (5, 'erin', 0, 0, '2020-01-31'), (9, 'default', 0, 0, NULL)");
         TestEnv.Sql("INSERT INTO accSystem (sSection, sKey, sValue) VALUES ('Defaults', 'User', '9')");
         foreach (var (sKey, sValue) in new[] { ("Mailrcvhost", "127.0.0.1"), ("Mailrcvport", "10110"), ("Mailrcvusername", "mailer"),
                                                ("Mailrcvpassword", Convert.ToHexString(Encoding.ASCII.GetBytes("secret"))), ("Mailrcvssl", "none"),
                                                ("Mailrcvprotocol", "pop3"), ("Mailrcvcheckmin", "0"), ("Mailtimeoutsec", "30") })
             TestEnv.SetCascade(sKey, sValue);
         typeof(ReceiveThread).GetField("m_iRcvInterval", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
-        m_Main = new Thread(() => m_iExitCode = Program.Main(new[] { Data + "accserver.ini", "/debug" })) { IsBackground = true };
+        // A UI language without a language file of its own, so that the English file is used.
+        m_Main = new Thread(() => m_iExitCode = Program.Main(new[] { Data + "accserver.ini", "/debug" })) { IsBackground = true, CurrentUICulture = CultureInfo.InvariantCulture };
         m_Main.Start();
         TestEnv.WaitFor(() => TestEnv.Log(Data).Contains("Receiver thread started"));
     }
@@ -74,6 +78,9 @@ public class ReceiveTests
     public void Pop3PassFilesEachKindOfMail()
     {
         m_Receiver.Reconfigure("pop3", 10110, "none");
+        // An attachment part without a file name is passed over; the named one after it is filed.
+        MimeMessage nameless = TestEnv.Mail("Print Accounting [alice, 2026-12-01 11-00-00 UTC]-clt", "", "dfm [alice, 2026-12-01 11-00-00 UTC]-clt.xml");
+        ((Multipart)nameless.Body).Insert(1, new TextPart("plain") { Text = "no name", ContentDisposition = new ContentDisposition(ContentDisposition.Attachment) });
         TestEnv.PutMails(
             TestEnv.Mail("Print Accounting [alice, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [alice, 2026-12-01 10-00-00 UTC]-dev.xml"),
             TestEnv.Mail("Print Accounting [carol]-prtlist", "", "Print Accounting [carol]-prtlist.zip"),
@@ -82,13 +89,19 @@ public class ReceiveTests
             TestEnv.Mail("Hello", "no data"),
             TestEnv.Mail("Printer error on PR-2", ""),
             TestEnv.Mail("Print Accounting [mallory, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [mallory, 2026-12-01 10-00-00 UTC]-dev.xml"),
-            TestEnv.Mail("Print Accounting [bob, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [bob, 2026-12-01 10-00-00 UTC]-dev.xml"));
+            TestEnv.Mail("Print Accounting [bob, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [bob, 2026-12-01 10-00-00 UTC]-dev.xml"),
+            TestEnv.Mail("Print Accounting [dave, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [dave, 2026-12-01 10-00-00 UTC]-dev.xml"),
+            TestEnv.Mail("Print Accounting [erin, 2026-12-01 10-00-00 UTC]-dev", "", "dfm [erin, 2026-12-01 10-00-00 UTC]-dev.xml"),
+            nameless);
         TestEnv.WaitFor(() => TestEnv.MailCount() == 0);
 
         string[] files = m_Receiver.Files("cascade/in");
         Assert.Equal("data of dfm [alice, 2026-12-01 10-00-00 UTC]-dev.xml", File.ReadAllText(m_Receiver.Data + "cascade/in/dfm [alice, 2026-12-01 10-00-00 UTC]-dev.xml"));
         Assert.Contains("Print Accounting [carol]-prtlist.csv", files);
         Assert.Contains("Print Accounting [alice]-note.zip", files);
+        Assert.Contains("dfm [alice, 2026-12-01 11-00-00 UTC]-clt.xml", files);
+        // Users valid until a later date are accepted, users whose validity has ended are not.
+        Assert.Contains("dfm [dave, 2026-12-01 10-00-00 UTC]-dev.xml", files);
         Assert.Contains("From = Device", File.ReadAllText(m_Receiver.Data + "cascade/in/Print Accounting [alice]-note.ini"));
         string sReply = files.Single(f => f.StartsWith("dfm [alice, ") && f.EndsWith("]-reply.txt"));
         Assert.Contains("Paper jam", File.ReadAllText(m_Receiver.Data + "cascade/in/" + sReply));
@@ -98,7 +111,7 @@ public class ReceiveTests
         Assert.Equal(2, errors.Length);
         Assert.All(errors, f => Assert.Matches(@"^dfm \[Invalid mail, .* UTC\]_\d\.zip$", f));
         Assert.DoesNotContain("already exists", TestEnv.Log(m_Receiver.Data, "quanevik_RECEIVER.log"));
-        Assert.DoesNotContain(files, f => f.Contains("mallory") || f.Contains("bob"));
+        Assert.DoesNotContain(files, f => f.Contains("mallory") || f.Contains("bob") || f.Contains("erin"));
     }
 
     [Fact]
@@ -141,5 +154,17 @@ public class ReceiveTests
         TestEnv.WaitFor(() => TestEnv.MailCount() == 0);
         foreach (string sFile in m_Receiver.Files("cascade/in/error"))
             File.Delete(m_Receiver.Data + "cascade/in/error/" + sFile);
+    }
+
+    [Fact]
+    public void MalformedIniLeavesReceiverChecking()
+    {
+        string sIni = m_Receiver.Data + "accserver.ini";
+        string sGood = File.ReadAllText(sIni);
+        File.AppendAllText(sIni, "not an ini line\n");
+        m_Receiver.Reconfigure("pop3", 10110, "none");
+        File.WriteAllText(sIni, sGood);
+
+        Assert.Contains("Err isIniKeyActive: ", TestEnv.Log(m_Receiver.Data, "quanevik_RECEIVER.log"));
     }
 }

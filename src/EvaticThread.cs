@@ -234,7 +234,7 @@ public class EvaticThread
                             taskData["Task"]["TransmitErrors"] = Convert.ToString(++iTransmitErr, 10);
                             parser.WriteFile(fi.FullName, taskData, Encoding.Unicode);
 
-                            if (iTransmitErr == MaxRetries)
+                            if (iTransmitErr >= MaxRetries)
                             {
                                 RemoveTask(fi, taskData, iErrorCode);
                                 Log("Wrn", string.Format("Evatic task {0} moved to error after {1} attempts", fi.Name, MaxRetries));
@@ -270,7 +270,8 @@ public class EvaticThread
     /// <summary>
     /// Writes "&lt;task name&gt; [&lt;error code&gt;].zip" containing the data file, if it still
     /// exists, and the task file. For example, "a.ini" with code 5 gives "a [5].zip". The originals
-    /// are deleted afterwards by DeleteTask.
+    /// are deleted afterwards by DeleteTask; a failure is rethrown, so that they stay for the next
+    /// pass.
     /// </summary>
     private void RemoveTask(FileInfo File, IniData TaskData, int iErrorCode)
     {
@@ -302,6 +303,7 @@ public class EvaticThread
         catch (Exception ex)
         {
             Log("Err", "Evatic.RemoveTask: " + ex.Message);
+            throw;
         }
     }
 

@@ -64,4 +64,22 @@ public class EvaticTests
         Assert.False(File.Exists(m_sData + "tasks/evatic/task2.ini"));
         Assert.True(File.Exists(m_sData + "tasks/evatic/mail.ini"));
     }
+
+    [Fact]
+    public void TaskStaysWhileItsArchiveFailsAndIsZippedAtTheNextFailure()
+    {
+        TestEnv.SetIni(m_sData, ("MaxEvaticRetries", "1"));
+        string sZip = m_sData + "tasks/error/task3 [401].zip";
+        Directory.CreateDirectory(sZip);
+        Process program = StartProgram();
+        string sDataFile = PutTask("task3", "wrong");
+        TestEnv.WaitFor(() => TestEnv.Log(m_sData, "quanevik_EVATIC.log").Contains("Err Evatic.ManageTasks: "));
+        Assert.True(File.Exists(sDataFile) && File.Exists(m_sData + "tasks/evatic/task3.ini"));
+
+        // Its count of 2 is past the limit of 1: the next pass, woken by another task, archives it.
+        Directory.Delete(sZip);
+        PutTask("mail", "evpass", "smtp");
+        TestEnv.WaitFor(() => File.Exists(sZip) && !File.Exists(sDataFile));
+        Stop(program);
+    }
 }

@@ -14,8 +14,8 @@ using System.Threading.Tasks;
 public class oauthEntraId
 {
     private static string            EntraIdClientId   = "YOUR_ENTRA_CLIENT_ID";
-    private static bool              m_bInitialized    = false;
-    private static string            m_TokenCacheFile  = string.Empty;
+    private bool                     m_bInitialized    = false;
+    private string                   m_TokenCacheFile  = string.Empty;
     private static object            m_TokenCacheLock  = new object();
     private IPublicClientApplication EntraIdApp        = null;
     private IAccount                 EntraIdAccount    = null;
@@ -206,12 +206,16 @@ public class oauthEntraId
         SaslMechanismOAuth2 oauth = null;
 
         Monitor.Enter(m_TokenCacheLock);
+        try
+        {
+            string accessToken = getAccessTokenAsync(sUsername).GetAwaiter().GetResult();
 
-        string accessToken = getAccessTokenAsync(sUsername).GetAwaiter().GetResult();
-
-        oauth = new SaslMechanismOAuth2(sUsername, accessToken);
-
-        Monitor.Exit(m_TokenCacheLock);
+            oauth = new SaslMechanismOAuth2(sUsername, accessToken);
+        }
+        finally
+        {
+            Monitor.Exit(m_TokenCacheLock);
+        }
 
         return oauth;
     }

@@ -91,8 +91,8 @@ public class EvaticThread
 
             FileIniDataParser parser = new FileIniDataParser();
             IniData           data   = parser.ReadFile(IniFile);
-            string            sValue = data["Mailer Process"]["MaxEvaticRetries"];
-            // A missing or empty value keeps the default of 3.
+            string            sValue = data["Mailer Process"]?["MaxEvaticRetries"];
+            // A missing section or an empty value keeps the default of 3.
             if (!string.IsNullOrEmpty(sValue))
                 MaxRetries = int.Parse(sValue);
 

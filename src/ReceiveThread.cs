@@ -1381,12 +1381,12 @@ public class ReceiveThread
 
                         do
                         {
-                            DateTime dNow = DateTime.Now;
+                            DateTime dNow = DateTime.UtcNow;
                             string sNowExpire = dNow.ToString("yyyy-MM-dd HH-mm-ss");
                             sTxtFilename = sInFolder + m_sDfmPraefix + " [" + sSubmitter + ", " + sNowExpire + " UTC]-reply.txt";
                             sIniFilename = Path.ChangeExtension(sTxtFilename, ".ini");
                         }
-                        while (File.Exists(sTxtFilename) && File.Exists(sIniFilename));
+                        while (File.Exists(sTxtFilename) || File.Exists(sIniFilename));
 
                         FileIniDataParser parser = new FileIniDataParser();
                         data = new IniData();
@@ -1444,7 +1444,7 @@ public class ReceiveThread
             do
             {
                 iR++;
-                DateTime dNow = DateTime.Now;
+                DateTime dNow = DateTime.UtcNow;
                 string sNowExpire = dNow.ToString("yyyy-MM-dd HH-mm-ss");
                 filename = sErrorFolder + String.Format("{0}", m_sDfmPraefix) + " [Invalid mail, " + sNowExpire + " UTC]_" + iR + ".txt";
             } while (File.Exists(filename) || File.Exists(Path.ChangeExtension(filename, ".zip")));

@@ -468,15 +468,14 @@ public class ReceiveThread
                     }
                     else
                     {
-                        DateTime dNow = DateTime.Now;
-                        string sNowExpire = dNow.ToString("yyyy-MM-dd HH:mm:ss");
+                        string sNowExpire = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                         OdbcCommand cmd = new OdbcCommand("SELECT Id FROM accUsers WHERE (DeviceManager=0 OR DeviceManager IS null) AND Locked=0 AND (ValidUntil >= {TS '" + sNowExpire + "'} OR ValidUntil IS null)" + String.Format(" AND Id <> {0}", m_nDefaultUserId) + " AND Name = ?", DbConnection);
                         cmd.Parameters.AddWithValue("@Name", sName);
                         object result = cmd.ExecuteScalar();
                         if (result != null)
                         {
-                            bSuccess = Convert.ToUInt32(result.ToString()) != 0 ? true : false;
+                            bSuccess = Convert.ToUInt32(result.ToString()) != 0;
                         }
                         cmd.Dispose();
                     }
@@ -508,15 +507,14 @@ public class ReceiveThread
                     }
                     else
                     {
-                        DateTime dNow = DateTime.Now;
-                        string sNowExpire = dNow.ToString("yyyy-MM-dd HH:mm:ss");
+                        string sNowExpire = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                         OdbcCommand cmd = new OdbcCommand("SELECT Id FROM accUsers WHERE DeviceManager=1 AND Locked=0 AND (ValidUntil >= {TS '" + sNowExpire + "'} OR ValidUntil IS null)" + String.Format(" AND Id <> {0}", m_nDefaultUserId) + " AND Name = ?", DbConnection);
                         cmd.Parameters.AddWithValue("@Name", sName);
                         object result = cmd.ExecuteScalar();
                         if (result != null)
                         {
-                            bSuccess = Convert.ToUInt32(result.ToString()) != 0 ? true : false;
+                            bSuccess = Convert.ToUInt32(result.ToString()) != 0;
                         }
                         cmd.Dispose();
                     }
@@ -545,7 +543,7 @@ public class ReceiveThread
 
                 if(!String.IsNullOrEmpty(sTemp)) 
                 {
-                    bIsActive = String.Equals(sTemp, "yes", StringComparison.OrdinalIgnoreCase) || String.Equals(sTemp, "1") ? true : false;
+                    bIsActive = String.Equals(sTemp, "yes", StringComparison.OrdinalIgnoreCase) || String.Equals(sTemp, "1");
                 }
             }
             catch (Exception e)
@@ -871,7 +869,7 @@ public class ReceiveThread
                                         FileIniDataParser parser = new FileIniDataParser();
                                         IniData data = new IniData();
                                         string sNoteFile = sCascadeInFolder + Path.ChangeExtension(sFilename, ".ini");
-                                        string sNowExpire = message.Date.ToString("yyyy-MM-dd HH-mm-ss");
+                                        string sMailDate = message.Date.ToString("yyyy-MM-dd HH-mm-ss");
 
                                         //  Add new parameter, required for mail replies
                                         data["MailHeader"]["Subject"] = message.Subject;
@@ -879,7 +877,7 @@ public class ReceiveThread
                                         data["MailHeader"]["From"] = message.From.Mailboxes.First().Name;
                                         data["MailHeader"]["To"] = String.Join(",", message.To.Mailboxes.Select(m => m.Address));
                                         data["MailHeader"]["ReplyTo"] = String.Join(",", message.ReplyTo.Mailboxes.Select(m => m.Address));
-                                        data["MailHeader"]["Date"] = sNowExpire;
+                                        data["MailHeader"]["Date"] = sMailDate;
                                         data["MailHeader"]["MailId"] = message.MessageId;
 
                                         parser.WriteFile(sNoteFile, data);
@@ -1381,9 +1379,8 @@ public class ReceiveThread
 
                         do
                         {
-                            DateTime dNow = DateTime.UtcNow;
-                            string sNowExpire = dNow.ToString("yyyy-MM-dd HH-mm-ss");
-                            sTxtFilename = sInFolder + m_sDfmPraefix + " [" + sSubmitter + ", " + sNowExpire + " UTC]-reply.txt";
+                            string sNow = DateTime.UtcNow.ToString("yyyy-MM-dd HH-mm-ss");
+                            sTxtFilename = sInFolder + m_sDfmPraefix + " [" + sSubmitter + ", " + sNow + " UTC]-reply.txt";
                             sIniFilename = Path.ChangeExtension(sTxtFilename, ".ini");
                         }
                         while (File.Exists(sTxtFilename) || File.Exists(sIniFilename));
@@ -1444,9 +1441,8 @@ public class ReceiveThread
             do
             {
                 iR++;
-                DateTime dNow = DateTime.UtcNow;
-                string sNowExpire = dNow.ToString("yyyy-MM-dd HH-mm-ss");
-                filename = sErrorFolder + String.Format("{0}", m_sDfmPraefix) + " [Invalid mail, " + sNowExpire + " UTC]_" + iR + ".txt";
+                string sNow = DateTime.UtcNow.ToString("yyyy-MM-dd HH-mm-ss");
+                filename = sErrorFolder + m_sDfmPraefix + " [Invalid mail, " + sNow + " UTC]_" + iR + ".txt";
             } while (File.Exists(filename) || File.Exists(Path.ChangeExtension(filename, ".zip")));
 
             using (var stream = File.Create(filename))

@@ -578,30 +578,30 @@ public class ReceiveThread
                 Log("Inf", "Certificate revocation check is " + (bCheckMailServerCert ? "on" : "off"));
                 Client.CheckCertificateRevocation = bCheckMailServerCert;
 
-                SecureSocketOptions SSO = SecureSocketOptions.Auto;
+                SecureSocketOptions SocketOptions = SecureSocketOptions.Auto;
                 SaslMechanismOAuth2 OAuth2SaslMechanism = null;
 
                 if (String.Equals(m_sRcvSecurity, "none", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.None;
+                    SocketOptions = SecureSocketOptions.None;
                 }
                 else if (String.Equals(m_sRcvSecurity, "ssltls", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.SslOnConnect;
+                    SocketOptions = SecureSocketOptions.SslOnConnect;
                 }
                 else if (String.Equals(m_sRcvSecurity, "starttls", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.StartTls;
+                    SocketOptions = SecureSocketOptions.StartTls;
                 }
                 else if (String.Equals(m_sRcvSecurity, "msoauth", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.SslOnConnect;
+                    SocketOptions = SecureSocketOptions.SslOnConnect;
                     OAuth2SaslMechanism = EntraId.GetAccessToken(m_sRcvUser);
                 }
 
                 Client.Timeout = m_iRcvTimeout * 1000; // Set timeout in milliseconds
 
-                Client.Connect(m_sRcvServer, m_iRcvPort, SSO);
+                Client.Connect(m_sRcvServer, m_iRcvPort, SocketOptions);
 
                 if (String.Equals(m_sRcvSecurity, "msoauth", StringComparison.OrdinalIgnoreCase))
                 {
@@ -699,30 +699,30 @@ public class ReceiveThread
                 Log("Inf", "Certificate revocation check is " + (bCheckMailServerCert ? "on" : "off"));
                 Client.CheckCertificateRevocation = bCheckMailServerCert;
 
-                SecureSocketOptions SSO = SecureSocketOptions.Auto;
+                SecureSocketOptions SocketOptions = SecureSocketOptions.Auto;
                 SaslMechanismOAuth2 OAuth2SaslMechanism = null;
 
                 if (String.Equals(m_sRcvSecurity, "none", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.None;
+                    SocketOptions = SecureSocketOptions.None;
                 }
                 else if (String.Equals(m_sRcvSecurity, "ssltls", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.SslOnConnect;
+                    SocketOptions = SecureSocketOptions.SslOnConnect;
                 }
                 else if (String.Equals(m_sRcvSecurity, "starttls", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.StartTls;
+                    SocketOptions = SecureSocketOptions.StartTls;
                 }
                 else if (String.Equals(m_sRcvSecurity, "msoauth", StringComparison.OrdinalIgnoreCase))
                 {
-                    SSO = SecureSocketOptions.SslOnConnect;
+                    SocketOptions = SecureSocketOptions.SslOnConnect;
                     OAuth2SaslMechanism = EntraId.GetAccessToken(m_sRcvUser);
                 }
 
                 Client.Timeout = m_iRcvTimeout * 1000; // Set timeout in milliseconds
 
-                Client.Connect(m_sRcvServer, m_iRcvPort, SSO);
+                Client.Connect(m_sRcvServer, m_iRcvPort, SocketOptions);
 
                 if (String.Equals(m_sRcvSecurity, "msoauth", StringComparison.OrdinalIgnoreCase))
                 {

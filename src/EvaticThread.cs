@@ -376,8 +376,7 @@ public class EvaticThread
                     string      sServerAddress = TaskData["Task"]["EvcServerAddress"];
                     string      sUserName      = TaskData["Task"]["EvcAccount"];
                     string      sPassword      = TaskData["Task"]["EvcPassword"];
-                    FileInfo    oFile          = new FileInfo(sEvaticFile);
-                    long        iFileSize      = oFile.Length;
+                    long        iFileSize      = new FileInfo(sEvaticFile).Length;
                     int         iSystemId      = int.Parse(TaskData["Task"]["EvcSystemId"]);
                     // "yes" in any case, or "1", passes 1 to enable certificate checking. Any
                     // other value, or a missing one, passes 0.
@@ -391,7 +390,7 @@ public class EvaticThread
                         IntPtr hSendToWebServiceProc = NativeMethods.GetProcAddress(hEvaticDLL, g_sEvaticDLLProc);
                         if (hSendToWebServiceProc != IntPtr.Zero)
                         {
-                            fnSendToWebService SendToWebServiceProc = (fnSendToWebService)Marshal.GetDelegateForFunctionPointer(hSendToWebServiceProc, typeof(fnSendToWebService));
+                            fnSendToWebService SendToWebServiceProc = Marshal.GetDelegateForFunctionPointer<fnSendToWebService>(hSendToWebServiceProc);
                             Stopwatch          oStopWatch           = new Stopwatch();
 
                             oStopWatch.Start();
@@ -399,18 +398,18 @@ public class EvaticThread
                             oStopWatch.Stop();
 
                             bTransmitted = (iEvaticErr == 0);
-                            iErrorCode   = bTransmitted ? 0 : iEvaticErr;
+                            iErrorCode   = iEvaticErr;
 
                             // Throughput in bytes per second: 50000 bytes in 2000 ms gives
                             // 25000.00.
-                            double d = (iFileSize / (oStopWatch.ElapsedMilliseconds / 1000.0));
+                            double dBytesPerSec = iFileSize / (oStopWatch.ElapsedMilliseconds / 1000.0);
                             string sMessage = string.Format("Evatic API returns {0} after {1} ms calling server at {2}", iEvaticErr, oStopWatch.ElapsedMilliseconds, sServerAddress);
                             Log(bTransmitted ? "Inf" : "Err", sMessage);
 
                             if (bTransmitted)
                             {
-                                sMessage = string.Format("Evatic file size {0} bytes transferred with {1:F2} bytes/sec", iFileSize, d);
-                                Log(bTransmitted ? "Inf" : "Err", sMessage);
+                                sMessage = string.Format("Evatic file size {0} bytes transferred with {1:F2} bytes/sec", iFileSize, dBytesPerSec);
+                                Log("Inf", sMessage);
                             }
                         }
 
